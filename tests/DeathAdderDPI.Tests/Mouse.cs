@@ -8,14 +8,14 @@ namespace DeathAdderDPI.Tests
     /// <summary>A mouse file of the test's own for the stand-in (stubs/hidstub.c), made from stubs/mouse.txt.</summary>
     sealed class Mouse
     {
-        static readonly string Directory = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string OutputFolder = AppDomain.CurrentDomain.BaseDirectory;
 
-        public readonly string File = Path.GetTempFileName();
+        public readonly string FileName = Path.GetTempFileName();
 
         /// <param name="edit">Changes each line of the sample mouse; null leaves a line out.</param>
         public Mouse(Func<string, string> edit = null)
         {
-            System.IO.File.WriteAllLines(File, System.IO.File.ReadAllLines(Path.Combine(Directory, "mouse.txt"))
+            File.WriteAllLines(FileName, File.ReadAllLines(Path.Combine(OutputFolder, "mouse.txt"))
                 .Select(edit ?? (line => line)).Where(line => line != null));
         }
 
@@ -25,19 +25,19 @@ namespace DeathAdderDPI.Tests
             return new Mouse(line => line.Contains(text) ? null : line);
         }
 
-        public string Dpi { get { return System.IO.File.ReadAllLines(File).Single(line => line.StartsWith("dpi ")); } }
+        public string Dpi { get { return File.ReadAllLines(FileName).Single(line => line.StartsWith("dpi ")); } }
 
         /// <summary>Runs DeathAdderDPI.exe under Mono as a user would, with this mouse plugged in.</summary>
         public (int Code, string Output, string Error) Run(params string[] args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Directory, "DeathAdderDPI.exe") + "\" " + string.Join(" ", args))
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputFolder, "DeathAdderDPI.exe") + "\" " + string.Join(" ", args))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Directory, "libhid.so");
-            start.EnvironmentVariables["DEATHADDER_MOUSE"] = File;
+            start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(OutputFolder, "libhid.so");
+            start.EnvironmentVariables["DEATHADDER_MOUSE"] = FileName;
             using (Process process = Process.Start(start))
             {
                 var error = process.StandardError.ReadToEndAsync();

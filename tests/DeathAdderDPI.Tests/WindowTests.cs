@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -16,7 +17,7 @@ namespace DeathAdderDPI.Tests
         public WindowTests()
         {
             _mouse = new Mouse();
-            Environment.SetEnvironmentVariable("DEATHADDER_MOUSE", _mouse.File);
+            Environment.SetEnvironmentVariable("DEATHADDER_MOUSE", _mouse.FileName);
             _form = new MainForm();
             _form.Show();
         }
@@ -48,7 +49,7 @@ namespace DeathAdderDPI.Tests
         [Fact]
         public void ReconnectSaysWhenXAndYDiffer()
         {
-            System.IO.File.AppendAllText(_mouse.File, "dpi 3200 1600\n");
+            File.AppendAllText(_mouse.FileName, "dpi 3200 1600\n");
             Get<Button>("_reconnect").PerformClick();
             Assert.Equal("Connected. X and Y currently differ (3200 x 1600 DPI); applying will set both.", Text("_status"));
             Assert.Equal("3200 DPI", Text("_bigDpi"));
@@ -94,7 +95,7 @@ namespace DeathAdderDPI.Tests
         [Fact]
         public void ReconnectWithTheMouseGoneDisablesTheControls()
         {
-            System.IO.File.WriteAllText(_mouse.File, "");
+            File.WriteAllText(_mouse.FileName, "");
             Get<Button>("_reconnect").PerformClick();
             Assert.Equal("Not connected", Text("_subheading"));
             Assert.Equal("No Razer device with VID_1532 PID_0043 is plugged in. Check the cable, then try again.", Text("_status"));
@@ -105,7 +106,7 @@ namespace DeathAdderDPI.Tests
         [Fact]
         public void ApplyFailingDisconnects()
         {
-            System.IO.File.WriteAllText(_mouse.File, "");
+            File.WriteAllText(_mouse.FileName, "");
             Get<Button>("_apply").PerformClick();
             Assert.Equal("Not connected", Text("_subheading"));
             Assert.StartsWith("Could not send the command to the mouse: ", Text("_status"));
