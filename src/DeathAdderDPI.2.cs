@@ -249,7 +249,11 @@ namespace DeathAdderDpi
             }
             catch (Exception ex)
             {
-                _mouse = null;
+                if (_mouse != null)
+                {
+                    _mouse.Dispose();
+                    _mouse = null;
+                }
                 _subheading.Text = "Not connected";
                 _subheading.ForeColor = AppTheme.Error;
                 _bigDpi.Text = "–";
