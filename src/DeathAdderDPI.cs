@@ -173,14 +173,10 @@ namespace DeathAdderDpi
         {
             // read+write first, then no access at all:
             // some interfaces refuse one combination but allow another
-            uint[] accessModes;
-            checked
-            {
-                accessModes = new uint[] {
-                    Native.GENERIC_READ | Native.GENERIC_WRITE,
-                    0,
-                };
-            }
+            uint[] accessModes = {
+                Native.GENERIC_READ | Native.GENERIC_WRITE,
+                0,
+            };
             int lastCode = 0;
             foreach (uint access in accessModes)
             {
