@@ -123,12 +123,12 @@ namespace DeathAdderDpi
 
             // These labels show the slider's ends (1 and 100) times 100; change them together with
             // the slider and number box limits.
-            _minLabel.Text = 100.ToString(CultureInfo.InvariantCulture);
+            _minLabel.Text = RazerDevice.MinDpi.ToString(CultureInfo.InvariantCulture);
             _minLabel.ForeColor = AppTheme.Muted;
             _minLabel.AutoSize = true;
             _minLabel.Location = new Point(22, 170);
 
-            _maxLabel.Text = 10000.ToString(CultureInfo.InvariantCulture);
+            _maxLabel.Text = RazerDevice.MaxDpi.ToString(CultureInfo.InvariantCulture);
             _maxLabel.ForeColor = AppTheme.Muted;
             _maxLabel.AutoSize = false;
             _maxLabel.TextAlign = ContentAlignment.MiddleRight;
@@ -157,12 +157,12 @@ namespace DeathAdderDpi
             _customLabel.AutoSize = true;
             _customLabel.Location = new Point(22, 242);
 
-            _number.Minimum = 100;
-            _number.Maximum = 10000;
-            _number.Increment = 100;
+            _number.Minimum = RazerDevice.MinDpi;
+            _number.Maximum = RazerDevice.MaxDpi;
+            _number.Increment = RazerDevice.DpiStep;
             // Starts at 100 to match the slider's starting tick of 1 before a device value is
             // shown.
-            _number.Value = 100;
+            _number.Value = RazerDevice.MinDpi;
             _number.Bounds = new Rectangle(80, 238, 84, 23);
             _number.TextAlign = HorizontalAlignment.Right;
             _number.BackColor = AppTheme.Surface;
@@ -334,7 +334,7 @@ namespace DeathAdderDpi
 
             // Positions 1..100 map to 100..10000 DPI in steps of 100, always inside the number
             // box's range, so this assignment cannot throw.
-            int dpi = _slider.Value * 100;
+            int dpi = _slider.Value * RazerDevice.DpiStep;
             _updating = true;
             try
             {
@@ -397,7 +397,7 @@ namespace DeathAdderDpi
         {
             // Integer division truncates: 1850 maps to tick 18 (1800), and anything under 100
             // gives 0, raised to the minimum of 1.
-            int tick = dpi / 100;
+            int tick = dpi / RazerDevice.DpiStep;
             if (tick < _slider.Minimum)
             {
                 tick = _slider.Minimum;
