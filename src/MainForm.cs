@@ -44,7 +44,7 @@ namespace DeathAdderDpi
             AutoScaleMode = AutoScaleMode.Font;
             AutoScaleDimensions = new SizeF(7f, 15f);
 
-            Text = "DeathAdder Chroma DPI";
+            Text = Program.AppTitle;
             TryLoadOwnIcon();
 
             FormBorderStyle = FormBorderStyle.FixedSingle;
