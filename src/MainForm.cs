@@ -696,8 +696,7 @@ namespace DeathAdderDpi
             // stock label text stays, except when disabled.
             base.OnPaint(e);
 
-            bool highContrast = SystemInformation.HighContrast;
-            if (highContrast)
+            if (SystemInformation.HighContrast)
             {
                 return;
             }
