@@ -525,7 +525,7 @@ namespace DeathAdderDpi
         protected override void WndProc(ref Message m)
         {
             const int Reflect = 0x2000;
-            const int OwnerDrawNotify = -12;
+            const int CustomDrawNotify = -12;
             const int Prepaint = 1;
             const int ItemPrepaint = 65537;
             const int ReflectedNotify = Reflect + 0x4E;
@@ -535,7 +535,7 @@ namespace DeathAdderDpi
             if (!SystemInformation.HighContrast && m.Msg == ReflectedNotify && m.LParam != IntPtr.Zero)
             {
                 NotifyHeader header = (NotifyHeader)Marshal.PtrToStructure(m.LParam, typeof(NotifyHeader));
-                if (header.Code == OwnerDrawNotify)
+                if (header.Code == CustomDrawNotify)
                 {
                     // Only the custom-draw notification carries the larger structure, so the full
                     // read waits until the header's code has been checked; other reflected
