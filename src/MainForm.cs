@@ -527,7 +527,7 @@ namespace DeathAdderDpi
             const int Reflect = 0x2000;
             const int CustomDrawNotify = -12;
             const int Prepaint = 1;
-            const int ItemPrepaint = 65537;
+            const int ItemPrepaint = 0x10001;
             const int ReflectedNotify = Reflect + 0x4E;
 
             // Under high contrast every message goes to the stock handler and the system draws the
